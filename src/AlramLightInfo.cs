@@ -6,7 +6,7 @@ namespace NORROTIA.T38TagLibrary
     /// <summary>
     /// 灯具功能模块
     /// </summary>
-    public class AlramLightInfo : BaseDevice , IAlramLightUserCmd
+    public partial class AlramLightInfo : BaseDevice , IAlramLightUserCmd
     {
         private DeviceType _DeviceModel;
         public override DeviceType DeviceModel => _DeviceModel;
@@ -187,6 +187,8 @@ namespace NORROTIA.T38TagLibrary
         /// </summary>
         public void SetDeviceDisplay(AlramLithtOnType led1, AlramLithtOnType led2 = AlramLithtOnType.熄灭, AlramLithtOnType led3 = AlramLithtOnType.熄灭, BuzzerOnType buzzer = BuzzerOnType.关闭)
         {
+            // Display commands are dropped while the alarm is offline.
+            if (OnLineState == false) return;
             TaskLed1State = led1;
             TaskLed2State = led2;
             TaskLed3State = led3;
@@ -235,11 +237,11 @@ namespace NORROTIA.T38TagLibrary
 
                 SendData(senddata);
 
-                // Each poll counts as unanswered until CommandParsing resets the counter. After 11
-                // polls with no reply, the lamps are shown as off and the device is marked
-                // offline.
+                // Each poll counts as unanswered until CommandParsing resets the counter. After
+                // more than OffLineTime polls with no reply (11 by default), the lamps are shown
+                // as off and the device is marked offline.
                 ReadDeviceCount++;
-                if (ReadDeviceCount > 10)
+                if (ReadDeviceCount > OffLineTime)
                 {
                     ReadDeviceCount = 0;
                     if (OnLineState)

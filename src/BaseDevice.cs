@@ -8,7 +8,7 @@ namespace NORROTIA.T38TagLibrary
     /// Base class for a bus device. SendData must be assigned before any Read or Write call does
     /// anything, because those calls skip sending while it is null.
     /// </summary>
-    public abstract class BaseDevice : INotifyPropertyChanged
+    public abstract partial class BaseDevice : INotifyPropertyChanged
     {
         #region 属性
         /// <summary>
@@ -61,9 +61,7 @@ namespace NORROTIA.T38TagLibrary
                 if (value != _DeviceGuid)
                 {
                     _DeviceGuid = value;
-                    // The notification name "DeviceGuid" differs from the property name Guid, so
-                    // bindings on Guid do not update.
-                    PropertyChangedEvent("DeviceGuid");
+                    PropertyChangedEvent("Guid");
                 }
             }
         }
@@ -102,6 +100,7 @@ namespace NORROTIA.T38TagLibrary
                 {
                     _OnLineState = value;
                     PropertyChangedEvent("OnLineState");
+                    OnConnectState?.BeginInvoke(this, value, null, null);
                 }
             }
         }
@@ -136,6 +135,7 @@ namespace NORROTIA.T38TagLibrary
                 {
                     _CurrentVersion = value;
                     PropertyChangedEvent("CurrentVersion");
+                    OnVersionState?.BeginInvoke(this, value, null, null);
                 }
             }
         }
@@ -153,6 +153,7 @@ namespace NORROTIA.T38TagLibrary
                 {
                     _HeartbeatState = value;
                     PropertyChangedEvent("HeartbeatState");
+                    OnHeartbeatState?.BeginInvoke(this, value, null, null);
                 }
             }
         }

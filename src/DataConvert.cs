@@ -245,8 +245,8 @@ namespace NORROTIA.T38TagLibrary
                 temp = value;
                 for (int i = 0; i < temp.Length; i++)
                 {
-                    if (temp[i].ToString() == "-") temp_byte[i] = Convert.ToByte("B", 16);
-                    else if (temp[i].ToString() == " ") temp_byte[i] = Convert.ToByte("D", 16);
+                    if (temp[i].ToString() == "-") temp_byte[i + (5 - temp.Length)] = Convert.ToByte("B", 16);
+                    else if (temp[i].ToString() == " ") temp_byte[i + (5 - temp.Length)] = Convert.ToByte("D", 16);
                     else temp_byte[i + (5 - temp.Length)] = Convert.ToByte(temp[i].ToString(), 16);
                 }
             }

@@ -1,4 +1,3 @@
-using HPSocket.WebSocket;
 using System.ComponentModel;
 
 namespace NORROTIA.T38TagLibrary

@@ -742,21 +742,11 @@ namespace NORROTIA.T38TagLibrary
     }
 
     /// <summary>
-    /// Sound-and-light alarm. Its device byte is always LEAN_TW_6L, and its offline limit comes
-    /// from OffLineTime instead of the fixed ten.
+    /// Sound-and-light alarm made by address alone: its model is LEAN_TW_6L, by which the
+    /// gateway tells alarms from tags.
     /// </summary>
-    public class AlramLightInfo : BaseDevice, IAlramLightUserCmd
+    public partial class AlramLightInfo
     {
-       
-       
-        /// <summary>
-        /// 驱动类型
-        /// </summary>
-        public override DeviceType DeviceModel => DeviceType.LEAN_TW_6L ;
-      
-        public event Action<AlramLightInfo> OnDeviceStateModify;
-       
-
         public string BtText { get; set; }
         /// <summary>
         /// 声音灯光报警器
@@ -764,123 +754,8 @@ namespace NORROTIA.T38TagLibrary
         /// <param name="address">设备地址</param>
         /// <param name="shelfname">所在区域名称</param>
         public AlramLightInfo( uint address,string shelfname = "未设置")
+            : this(DeviceType.LEAN_TW_6L, address, shelfname)
         {
-
-            Address = address;
-            ShelfName = shelfname;
-            #region Guid赋值
-            Guid = System.Guid.NewGuid().ToString();
-            #endregion
         }
-        public override void ReadDeviceState()
-        {
-            if (SendData != null)
-            {
-               
-
-                // The version is only asked for when the missed-poll count is zero, so at most
-                // once per polling round.
-                if (base.CurrentVersion == "" && base.ReadDeviceCount == 0)
-                {
-                    Task.Run(() => ReadCurrentVersion());
-                }
-                byte[] address = DataConvert.UInt32ToBytes(Address);
-                byte[] sendbuffer = { 0x88, address[0], address[1], address[2], address[3], (byte)FunctionCode.状态同步, (byte)DeviceModel, 0, 0, 0, 0, 0, 0 };
-                SendData(sendbuffer);
-
-                ReadDeviceCount++;
-                if (ReadDeviceCount > OffLineTime)
-                {
-                    ReadDeviceCount = 0;
-                    if (OnLineState)
-                    {
-                        SetConnectState(false);
-                    }
-                }
-            }
-        }
-
-        public override void ReadSensorState()
-        {
-           
-        }
-
-        public override void ReadCurrentVersion()
-        {
-            if (SendData != null)
-            {
-                byte[] address = DataConvert.UInt32ToBytes(Address);
-                SendData(new byte[] { 0x88, address[0], address[1], address[2], address[3], (byte)FunctionCode.读版本号, (byte)DeviceModel, 0, 0, 0, 0, 0, 0 });
-            }
-        }
-
-        public override void CommandParsing(byte[] Recvbuffer)
-        {
-         
-            ReadDeviceCount = 0;
-            if (OnLineState == false) SetConnectState(true);
-            switch (Recvbuffer[5])
-            {
-                case (int)FunctionCode.传感器触发:
-                    break;                
-                case (int)FunctionCode.读版本号:
-                    var versionstate = ((DataConvert.ByteArrayToHexStr(new byte[5] { Recvbuffer[8], Recvbuffer[9], Recvbuffer[10], Recvbuffer[11], Recvbuffer[12] })) ?? "").Replace(" ", "");
-                    CurrentVersion = versionstate;
-                    break;
-                case (int)FunctionCode.心跳信号检测:
-                    int heartbeat = DataConvert.BytesToInt32(new byte[4] { Recvbuffer[7], Recvbuffer[8], Recvbuffer[9], Recvbuffer[10] });
-                    // The alarm counts its heartbeat as active only above 32, unlike the tags,
-                    // which accept any positive value.
-                    if (heartbeat > 32)
-                        HeartbeatState = true;
-                    else HeartbeatState = false;
-                    break;
-            }
-        }
-       
-        public void SetDeviceDisplay(AlramLithtOnType led1, AlramLithtOnType led2 = AlramLithtOnType.熄灭, AlramLithtOnType led3 = AlramLithtOnType.熄灭, BuzzerOnType buzzer = BuzzerOnType.关闭)
-        {
-            // Display commands are dropped while the alarm is offline.
-            if (OnLineState == false) return;
-            if (SendData != null)
-            {
-
-                // The address bytes are taken with BitConverter and then reversed, unlike the
-                // DataConvert call used in every other frame.
-                byte[] address = BitConverter.GetBytes(Address);
-                Array.Reverse(address);
-                byte lightst1 = (byte)led1;
-                byte lightst2 = (byte)led2;
-                byte lightst3 = (byte)led3;
-                byte buzspeed = (byte)buzzer;
-                byte[] sendbuffer = new byte[13] { 0x88, address[0], address[1], address[2], address[3], 0x0D, (byte)DeviceType.LEAN_TW_6L, lightst1, lightst2, lightst3, buzspeed, 0x00, 0x00 };
-                 MessagesBuffer messagesBuffer = new MessagesBuffer(sendbuffer);
-                SendData(messagesBuffer.BufferMessages.ToArray());
-            }
-        }
-       
-       
-
-      
-        public AlramLightInfo GetDeviceInfo( )
-        {
-            return this;
-        }
-
-        public void SetDeviceHeartbeat(uint heartbeattime, bool heartbeatstate)
-        {
-            if (SendData != null)
-            {
-                byte[] address = DataConvert.UInt32ToBytes(Address);
-                if (heartbeatstate == true)
-                {
-                    byte[] time = DataConvert.UInt32ToBytes(heartbeattime);
-                    SendData(new byte[13] { 0x88, address[0], address[1], address[2], address[3], 0x01, (byte)DeviceModel, time[0], time[1], time[2], time[3], 0x00, 0x00 });
-                }
-                else
-                    SendData(new byte[13] { 0x88, address[0], address[1], address[2], address[3], 0x01, (byte)DeviceModel, 0, 0, 0, 0, 0, 0 });
-            }
-        }
-       
     }
 }
