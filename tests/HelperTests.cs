@@ -13,6 +13,9 @@ namespace NORROTIA.T38TagLibrary.Tests
         public void AddsReadsUpdatesAndDeletesASettingOfTheRunningProgram()
         {
             var key = "T38Test" + Guid.NewGuid().ToString("N");
+            // Mono saves no appSettings section left empty, so another setting stays beside the one
+            // deleted.
+            ConfigManager.AddSetting(key + "Beside", "0");
             Assert.True(ConfigManager.AddSetting(key, "1"));
             Assert.Equal("1", ConfigManager.GetSetting(key));
             Assert.Contains(key, File.ReadAllText(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile));
@@ -20,6 +23,8 @@ namespace NORROTIA.T38TagLibrary.Tests
             Assert.Equal("2", ConfigManager.GetSetting(key));
             Assert.True(ConfigManager.DeleteSeeting(key));
             Assert.Throws<NullReferenceException>(() => ConfigManager.GetSetting(key));
+            Assert.Equal("0", ConfigManager.GetSetting(key + "Beside"));
+            ConfigManager.DeleteSeeting(key + "Beside");
         }
     }
 
