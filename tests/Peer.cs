@@ -4,7 +4,6 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
-using NORROTIA.T38TagLibrary;
 using Xunit;
 
 namespace NORROTIA.T38TagLibrary.Tests
