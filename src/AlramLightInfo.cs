@@ -124,9 +124,9 @@ namespace NORROTIA.T38TagLibrary
         public override void SetConnectState(bool connectstate)
         {
             OnLineState = connectstate;
-            // BeginInvoke runs the handler asynchronously, so subscribers must not assume they are
+            // Task.Run runs the handlers asynchronously, so subscribers must not assume they are
             // on the caller's thread.
-            OnConnectState?.BeginInvoke(this, connectstate, null, null);
+            Task.Run(() => OnConnectState?.Invoke(this, connectstate));
         }
 
         /// <summary>
@@ -146,22 +146,25 @@ namespace NORROTIA.T38TagLibrary
             AlramLithtOnType tempsta3 = (AlramLithtOnType)((Recvbuffer[9] & 0xf0) == 0x00 ? 0 : (Recvbuffer[9] & 0xf0) == 0x10 ? 16 : 37);       //获取当前灯具三的状态   0/16/37
             BuzzerOnType tempBuzz = (BuzzerOnType)((Recvbuffer[10] & 0xf0) == 0x00 ? 0 : (Recvbuffer[10] & 0xf0) == 0x10 ? 16 : 37);            //获取当前蜂鸣器的状态   0/16/37
 
-            // The change event fires only when at least one of the four channels differs, and all
-            // four are copied together so listeners see a consistent snapshot.
-            if (CurrentLed1State != tempsta1 || CurrentLed2State != tempsta2 || CurrentLed3State != tempsta3 ||  CurrentBuzzerState != tempBuzz)
+            // Version and heartbeat replies carry other data in these bytes, so only the other
+            // replies change the state. The change event fires only when at least one of the four
+            // channels differs, and all four are copied together so listeners see a consistent
+            // snapshot.
+            bool statereply = Recvbuffer[5] != 0x8f && Recvbuffer[5] != 0x81;
+            if (statereply && (CurrentLed1State != tempsta1 || CurrentLed2State != tempsta2 || CurrentLed3State != tempsta3 ||  CurrentBuzzerState != tempBuzz))
             {
                 CurrentLed1State = tempsta1;
                 CurrentLed2State = tempsta2;
                 CurrentLed3State = tempsta3;
                 CurrentBuzzerState = tempBuzz;
-                OnDeviceStateModify?.BeginInvoke(this, null, null);
+                Task.Run(() => OnDeviceStateModify?.Invoke(this));
             }
             //如果当前状态值与目标状态不一样时，自动下发命令修正
-            if (CurrentLed1State != TaskLed1State || CurrentLed2State != TaskLed2State || CurrentLed3State != TaskLed3State ||  CurrentBuzzerState != TaskBuzzerState)
+            if (statereply && (CurrentLed1State != TaskLed1State || CurrentLed2State != TaskLed2State || CurrentLed3State != TaskLed3State ||  CurrentBuzzerState != TaskBuzzerState))
                 WriteDeviceDisplayState();
 
             // The command code sits at offset 5 of the reply. The lamp decoding above runs before
-            // this switch for every code, including version and heartbeat replies.
+            // this switch.
             switch (Recvbuffer[5])
             {
                 case 0x8b:      //读取 当前模块各通道状态

@@ -1,6 +1,7 @@
 using System;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
+using System.Threading.Tasks;
 
 namespace NORROTIA.T38TagLibrary
 {
@@ -100,7 +101,7 @@ namespace NORROTIA.T38TagLibrary
                 {
                     _OnLineState = value;
                     PropertyChangedEvent("OnLineState");
-                    OnConnectState?.BeginInvoke(this, value, null, null);
+                    Task.Run(() => OnConnectState?.Invoke(this, value));
                 }
             }
         }
@@ -135,7 +136,7 @@ namespace NORROTIA.T38TagLibrary
                 {
                     _CurrentVersion = value;
                     PropertyChangedEvent("CurrentVersion");
-                    OnVersionState?.BeginInvoke(this, value, null, null);
+                    Task.Run(() => OnVersionState?.Invoke(this, value));
                 }
             }
         }
@@ -153,7 +154,7 @@ namespace NORROTIA.T38TagLibrary
                 {
                     _HeartbeatState = value;
                     PropertyChangedEvent("HeartbeatState");
-                    OnHeartbeatState?.BeginInvoke(this, value, null, null);
+                    Task.Run(() => OnHeartbeatState?.Invoke(this, value));
                 }
             }
         }

@@ -36,8 +36,8 @@ namespace NORROTIA.T38TagLibrary
         public static string GetSetting(string key)
         {
             Configuration config = ConfigurationManager.OpenMappedExeConfiguration(Map, ConfigurationUserLevel.None);
-            // The indexer returns null for a missing key, so .Value throws NullReferenceException.
-            string cfgValue = config.AppSettings.Settings[key].Value;
+            // The indexer returns null for a missing key, and so does this.
+            string cfgValue = config.AppSettings.Settings[key]?.Value;
             return cfgValue;
         }
 

@@ -366,8 +366,8 @@ namespace NORROTIA.T38TagLibrary
             {
                 char c = str1[i];
                 // Letters, digits and - _ \ / . are kept, and every other character becomes %XX
-                // through Uri.HexEscape.
-                sb.Append(char.IsLetterOrDigit(c) || c == '-' || c == '_' || c == '\\' || c == '/' || c == '.' ? c.ToString() : Uri.HexEscape(c));
+                // through Uri.HexEscape, or its UTF-8 bytes as %XX above U+00FF.
+                sb.Append(char.IsLetterOrDigit(c) || c == '-' || c == '_' || c == '\\' || c == '/' || c == '.' ? c.ToString() : c > 0xFF ? Uri.EscapeDataString(c.ToString()) : Uri.HexEscape(c));
             }
             return sb.ToString();
         }

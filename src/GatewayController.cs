@@ -91,7 +91,7 @@ namespace NORROTIA.T38TagLibrary
             //初始化CAN设备集合事件
             m_CanDevices.ListChanged += CanDevices_ListChanged;
 
-            // One client serves every connect and reconnect of this controller.
+            // One client serves every connect and reconnect until DisConnect, which replaces it.
             _TcpClient = new TcpClient();
 
             DisConnectTimer = new System.Timers.Timer();
@@ -153,7 +153,7 @@ namespace NORROTIA.T38TagLibrary
             }
             catch (Exception ex)
             {
-                OnExceptionEventHandler?.BeginInvoke(this, ex, null, null);
+                Task.Run(() => OnExceptionEventHandler?.Invoke(this, ex));
             }
         }
         #endregion
@@ -184,7 +184,7 @@ namespace NORROTIA.T38TagLibrary
             }
             catch (Exception ex)
             {
-                OnExceptionEventHandler?.BeginInvoke(this, ex, null, null);
+                Task.Run(() => OnExceptionEventHandler?.Invoke(this, ex));
             }
         }
 
@@ -215,10 +215,16 @@ namespace NORROTIA.T38TagLibrary
                 _TcpClient?.Stop();
 
                 _TcpClient?.Dispose();
+
+                // As the close above reaches no handler, its steps run here, and the reconnect
+                // timer they start is stopped again. A new client serves the next Connect.
+                if (IsConnected) TcpClient_OnClose(_TcpClient, SocketOperation.Close, 0);
+                DisConnectTimer.Stop();
+                _TcpClient = new TcpClient();
             }
             catch (Exception ex)
             {
-                OnExceptionEventHandler?.BeginInvoke(this, ex, null, null);
+                Task.Run(() => OnExceptionEventHandler?.Invoke(this, ex));
             }
         }
 
@@ -274,7 +280,7 @@ namespace NORROTIA.T38TagLibrary
             }
             catch (Exception ex)
             {
-                OnExceptionEventHandler?.BeginInvoke(this, ex, null, null);
+                Task.Run(() => OnExceptionEventHandler?.Invoke(this, ex));
 
                 // If the ping throws, the result is a fourth state that never triggers a
                 // reconnect.
@@ -294,7 +300,7 @@ namespace NORROTIA.T38TagLibrary
 
             IsConnected = true;
 
-            OnConnectStateEventHandler?.BeginInvoke(this, IsConnected, null, null);
+            Task.Run(() => OnConnectStateEventHandler?.Invoke(this, true));
 
             ReceiveDatasProcessing();
 
@@ -308,7 +314,7 @@ namespace NORROTIA.T38TagLibrary
         /// </summary>
         private HandleResult _TcpClient_OnSend(IClient sender, byte[] data)
         {
-            OnSendEventHandler?.BeginInvoke(this, data, null, null);
+            Task.Run(() => OnSendEventHandler?.Invoke(this, data));
 
             return HandleResult.Ok;
         }
@@ -320,9 +326,9 @@ namespace NORROTIA.T38TagLibrary
         /// <param name="data">接收的数据</param>
         private HandleResult TcpClient_OnReceive(IClient sender, byte[] data)
         {
-            // Any received chunk that starts with 0xAA or ends with 0x55 is dropped whole and
-            // never reaches the buffer, even if it also carries 0x88 frames.
-            if (data[0] == 0xAA || data[data.Length - 1] == 0x55)
+            // A received chunk that starts with 0xAA and ends with 0x55 is dropped whole and never
+            // reaches the buffer.
+            if (data[0] == 0xAA && data[data.Length - 1] == 0x55)
             {
                 return HandleResult.Ok;
             }
@@ -338,8 +344,6 @@ namespace NORROTIA.T38TagLibrary
                 //匹配数据头
                 if (ReceiveBuffer[0] == 0x88)
                 {
-                    OnReceiveEventHandler?.BeginInvoke(this, ReceiveBuffer.GetRange(0, 13).ToArray(), null, null);
-
                     ReceiveBuffers.Enqueue(ReceiveBuffer.GetRange(0, 13).ToArray());
 
                     ReceiveBuffer.RemoveRange(0, 13);
@@ -373,7 +377,7 @@ namespace NORROTIA.T38TagLibrary
 
             IsConnected = false;
 
-            OnConnectStateEventHandler?.BeginInvoke(this, IsConnected, null, null);
+            Task.Run(() => OnConnectStateEventHandler?.Invoke(this, false));
 
             DisConnectTimer.Start();
 
@@ -385,13 +389,14 @@ namespace NORROTIA.T38TagLibrary
         /// </summary>
         private void ScanDevice()
         {
-            // A new token source is created on every connect. The token passed to StartNew only
-            // stops a task that was cancelled before it began.
+            // A new token source is created on every connect. Each task keeps its own token, so a
+            // task from an earlier connection stops even after a reconnect has made a new source.
             Scan_CTS = new CancellationTokenSource();
+            CancellationToken token = Scan_CTS.Token;
 
             Task.Factory.StartNew(() =>
             {
-                while (!Scan_CTS.IsCancellationRequested)
+                while (!token.IsCancellationRequested)
                 {
                     try
                     {
@@ -412,22 +417,22 @@ namespace NORROTIA.T38TagLibrary
 
                             Thread.Sleep(1000);
 
-                            if (Scan_CTS.IsCancellationRequested)
+                            if (token.IsCancellationRequested)
                                 return;
 
                             Thread.Sleep(1000);
 
-                            if (Scan_CTS.IsCancellationRequested)
+                            if (token.IsCancellationRequested)
                                 return;
 
                             Thread.Sleep(1000);
 
-                            if (Scan_CTS.IsCancellationRequested)
+                            if (token.IsCancellationRequested)
                                 return;
 
                             Thread.Sleep(1000);
 
-                            if (Scan_CTS.IsCancellationRequested)
+                            if (token.IsCancellationRequested)
                                 return;
 
                             Thread.Sleep(1000);
@@ -444,7 +449,7 @@ namespace NORROTIA.T38TagLibrary
                         Thread.Sleep(3000);
                     }
                 }
-            }, Scan_CTS.Token);
+            }, token);
         }
 
         /// <summary>
@@ -453,10 +458,11 @@ namespace NORROTIA.T38TagLibrary
         private void ReceiveDatasProcessing()
         {
             ReceiveBuffer_CTS = new CancellationTokenSource();
+            CancellationToken token = ReceiveBuffer_CTS.Token;
 
             Task.Factory.StartNew(() =>
             {
-                while (!ReceiveBuffer_CTS.IsCancellationRequested)
+                while (!token.IsCancellationRequested)
                 {
                     if (ReceiveBuffers.Count > 0)
                     {
@@ -467,7 +473,7 @@ namespace NORROTIA.T38TagLibrary
                         {
                             if (ReceiveBuffers.TryDequeue(out byte[] buffer))
                             {
-                                OnReceiveEventHandler?.BeginInvoke(this, buffer, null, null);
+                                Task.Run(() => OnReceiveEventHandler?.Invoke(this, buffer));
                                 ReceiveDataParsing(buffer);
                             }
                         }
@@ -482,7 +488,7 @@ namespace NORROTIA.T38TagLibrary
                         Thread.Sleep(100);
                 }
 
-            }, ReceiveBuffer_CTS.Token);
+            }, token);
         }
 
         /// <summary>
@@ -505,7 +511,7 @@ namespace NORROTIA.T38TagLibrary
             catch (Exception ex)
             {
 
-                OnExceptionEventHandler?.BeginInvoke(this, ex, null, null);
+                Task.Run(() => OnExceptionEventHandler?.Invoke(this, ex));
             }
         }
         #endregion

@@ -295,11 +295,11 @@ namespace NORROTIA.T38TagLibrary
 
             if (connectstate == true)
             {
-                OnConnectState?.BeginInvoke(this, true, null, null);
+                Task.Run(() => OnConnectState?.Invoke(this, true));
             }
             else
             {
-                OnConnectState?.BeginInvoke(this, false, null, null);
+                Task.Run(() => OnConnectState?.Invoke(this, false));
             }
         }
        
@@ -402,17 +402,19 @@ namespace NORROTIA.T38TagLibrary
             // example, 0x31 gives green, steady.
             T38TgBtLedColor ledcolor = (T38TgBtLedColor)Enum.ToObject(typeof(T38TgBtLedColor), Recvbuffer[10] & 0x0f);
             T38TgBtLedState ledstate = (T38TgBtLedState)Enum.ToObject(typeof(T38TgBtLedState), (Recvbuffer[10] & 0x70) >> 4);
-            if (ledstate != CurrentLedState || ledcolor != CurrentLedColor)
+            // Version and heartbeat replies carry other data in byte 10, so they change no state.
+            bool statereply = Recvbuffer[5] != 0x8F && Recvbuffer[5] != 0x81;
+            if (statereply && (ledstate != CurrentLedState || ledcolor != CurrentLedColor))
             {
                 CurrentLedColor = ledcolor;
                 CurrentLedState = ledstate;
                 this.CurrentColorState = ledcolor.ToString() + ledstate.ToString();
-                OnDeviceStateModify?.BeginInvoke(this,null,null); 
+                Task.Run(() => OnDeviceStateModify?.Invoke(this)); 
 
             }
             // If the tag shows something other than the task state, the task state is written
             // again. The colour check is skipped while SetDeviceDisplay is writing.
-            if (CurrentLedState != TaskLedState || (CurrentLedColor != TaskLedColor && IsSettingTag==false))
+            if (statereply && (CurrentLedState != TaskLedState || (CurrentLedColor != TaskLedColor && IsSettingTag==false)))
             {
                 Task.Run(() => WriteDeviceDisplayState());
             }
@@ -441,7 +443,7 @@ namespace NORROTIA.T38TagLibrary
                     
                     break;
                 case 0x8E:
-                    OnBtClick?.BeginInvoke(this, TagBtType.OK, null,null);
+                    Task.Run(() => OnBtClick?.Invoke(this, TagBtType.OK));
                     break;
                 case 0x8D:
                     break;
@@ -489,18 +491,20 @@ namespace NORROTIA.T38TagLibrary
             T38TgBtLedColor ledcolor = (T38TgBtLedColor)Enum.ToObject(typeof(T38TgBtLedColor), Recvbuffer[10] & 0x0f);
             T38TgBtLedState ledstate = (T38TgBtLedState)Enum.ToObject(typeof(T38TgBtLedState), (Recvbuffer[10] & 0x70) >> 4);
             text = text.Replace(" ", "");
-            if (CurrentLedColor != ledcolor || CurrentLedState != ledstate || CurrentDisplayText != text)
+            // Only the 0x8B and 0x8D replies carry the text, so only they change the state.
+            bool statereply = Recvbuffer[5] == 0x8B || Recvbuffer[5] == 0x8D;
+            if (statereply && (CurrentLedColor != ledcolor || CurrentLedState != ledstate || CurrentDisplayText != text))
             {
                 CurrentLedState = ledstate;
                 CurrentLedColor = ledcolor;
                 this.CurrentColorState = ledcolor.ToString() + ledstate.ToString();
                 this.CurrentDisplayText = text;
-                OnDeviceStateModify?.BeginInvoke(this,null,null);
+                Task.Run(() => OnDeviceStateModify?.Invoke(this));
 
             }
             // Only the text check is skipped while SetDeviceDisplay is writing. A colour or state
             // mismatch is rewritten even then.
-            if (CurrentLedColor != TaskLedColor || CurrentLedState != TaskLedState || (CurrentDisplayText != TaskDisplayText && IsSettingTag == false))
+            if (statereply && (CurrentLedColor != TaskLedColor || CurrentLedState != TaskLedState || (CurrentDisplayText != TaskDisplayText && IsSettingTag == false)))
             {
                 Task.Run(() => WriteDeviceDisplayState());
             }
@@ -509,16 +513,16 @@ namespace NORROTIA.T38TagLibrary
                 case 0x8C:
                    if(  Recvbuffer[11]==2 && Recvbuffer[12]==1)
                     {
-                        OnSensorInputState?.BeginInvoke(this, true, null,null);
+                        Task.Run(() => OnSensorInputState?.Invoke(this, true));
                     }
                    else if (Recvbuffer[11] == 2 && Recvbuffer[12] == 0)
                     {
-                        OnSensorInputState?.BeginInvoke(this, false, null,null);
+                        Task.Run(() => OnSensorInputState?.Invoke(this, false));
                     }
                     break;
                 case 0x8E:
                     if (Recvbuffer[12] == 1)
-                        OnBtClick?.BeginInvoke(this, TagBtType.OK,null,null);
+                        Task.Run(() => OnBtClick?.Invoke(this, TagBtType.OK));
                     break;
                 case 0x8A:
                     Address = (uint)DataConvert.BytesToInt32(new byte[4] { Recvbuffer[7], Recvbuffer[8], Recvbuffer[9], Recvbuffer[10] });
@@ -535,7 +539,7 @@ namespace NORROTIA.T38TagLibrary
                     break;
                 case 0x8D:
                     if (Recvbuffer[12] == 1)
-                        OnBtClick?.BeginInvoke(this, TagBtType.OK,null,null);
+                        Task.Run(() => OnBtClick?.Invoke(this, TagBtType.OK));
                     break;
             }
           }
@@ -553,18 +557,21 @@ namespace NORROTIA.T38TagLibrary
             T38TgBtLedColor ledcolor = (T38TgBtLedColor)Enum.ToObject(typeof(T38TgBtLedColor), Recvbuffer[10] & 0x0f);
             T38TgBtLedState ledstate = (T38TgBtLedState)Enum.ToObject(typeof(T38TgBtLedState), (Recvbuffer[10] & 0x70) >> 4);
             text = text.Replace(" ", "");
-            if (CurrentLedColor != ledcolor || CurrentLedState != ledstate || CurrentDisplayText != text)
+            // Version and heartbeat replies carry other data in the state bytes, so they change no
+            // state.
+            bool statereply = Recvbuffer[5] != 0x8F && Recvbuffer[5] != 0x81;
+            if (statereply && (CurrentLedColor != ledcolor || CurrentLedState != ledstate || CurrentDisplayText != text))
             {
                 CurrentLedColor = ledcolor;
                 CurrentLedState = ledstate;
                 this.CurrentColorState = ledcolor.ToString() + ledstate.ToString();
                 this.CurrentDisplayText = text;
-                OnDeviceStateModify?.BeginInvoke(this,null,null);
+                Task.Run(() => OnDeviceStateModify?.Invoke(this));
 
             }
             // A 0x89 reply never triggers a rewrite, so the tag is not pushed back to the task
             // state just after display end.
-            if((CurrentLedColor != TaskLedColor || CurrentLedState != TaskLedState || CurrentDisplayText !=TaskDisplayText) && Recvbuffer[5] != 0x89 && IsSettingTag==false)
+            if(statereply && (CurrentLedColor != TaskLedColor || CurrentLedState != TaskLedState || CurrentDisplayText !=TaskDisplayText) && Recvbuffer[5] != 0x89 && IsSettingTag==false)
             {
                 Task.Run(() => WriteDeviceDisplayState());
             }
@@ -574,21 +581,21 @@ namespace NORROTIA.T38TagLibrary
                 case 0x8C:
                     if (Recvbuffer[12] == 1)
                     {
-                        OnBtClick?.BeginInvoke(this, TagBtType.OK,null,null);
+                        Task.Run(() => OnBtClick?.Invoke(this, TagBtType.OK));
                     }
                     else if (Recvbuffer[12] == 2)
-                        OnBtClick?.BeginInvoke(this, TagBtType.Up,null,null);
+                        Task.Run(() => OnBtClick?.Invoke(this, TagBtType.Up));
                     else if (Recvbuffer[12] == 4)
-                        OnBtClick?.BeginInvoke(this, TagBtType.Down,null,null);
+                        Task.Run(() => OnBtClick?.Invoke(this, TagBtType.Down));
                     break;
                 case 0x8A:
                     if (Recvbuffer[12] == 1)
                     {
-                        OnSensorInputState?.BeginInvoke(this, true,null,null);
+                        Task.Run(() => OnSensorInputState?.Invoke(this, true));
                     }
                     else if (Recvbuffer[12] == 0)
                     {
-                        OnSensorInputState?.BeginInvoke(this, false,null,null);
+                        Task.Run(() => OnSensorInputState?.Invoke(this, false));
                     }
                     break;
                 case 0x8F:

@@ -13,6 +13,7 @@ namespace NORROTIA.T38TagLibrary.Tests
             var alarm = new AlramLightInfo(9);
             var modified = new BlockingCollection<AlramLightInfo>();
             alarm.OnDeviceStateModify += modified.Add;
+            alarm.OnDeviceStateModify += modified.Add;
             using (var peer = new Peer(alarm).Connect())
             {
                 peer.Send(Frame(9, 0x8B, 0x20));
@@ -23,6 +24,7 @@ namespace NORROTIA.T38TagLibrary.Tests
                 frame[5] = 0x8D;
                 peer.Send(frame);
                 Take(modified, "the new state");
+                Take(modified, "the new state for the second handler");
                 Assert.Equal(new object[] { AlramLithtOnType.常亮, AlramLithtOnType.闪烁, AlramLithtOnType.熄灭, BuzzerOnType.断续蜂鸣声 },
                     new object[] { alarm.CurrentLed1State, alarm.CurrentLed2State, alarm.CurrentLed3State, alarm.CurrentBuzzerState });
                 peer.Send(Frame(9, 0x8B, 0x20));
@@ -32,6 +34,7 @@ namespace NORROTIA.T38TagLibrary.Tests
                 Assert.Equal(Frame(9, 0x0F, 0x20), peer.Next(9, 0x0F));
                 peer.Send(Frame(9, 0x8F, 0x20, 0x10, 1, 2, 3, 4, 5));
                 Until(() => alarm.CurrentVersion == "0102030405", "the version");
+                Assert.Equal(AlramLithtOnType.熄灭, alarm.CurrentLed1State);
                 alarm.SetDeviceHeartbeat(256, true);
                 Assert.Equal(Frame(9, 0x01, 0x20, 0, 0, 1, 0), peer.Next(9, 0x01));
                 peer.Send(Frame(9, 0x81, 0x20, 0, 0, 1, 0));

@@ -11,7 +11,7 @@ namespace NORROTIA.T38TagLibrary.Tests
     public class GatewayControllerTests
     {
         [Fact]
-        public void ConnectsMarksDevicesOfflineOnADropReconnectsAndStopsOnDisConnect()
+        public void ConnectsMarksDevicesOfflineOnADropReconnectsAndStopsOnDisConnectTillConnectedAgain()
         {
             var tag = new T38TagInfo(DeviceType.LEAN_T38_D0, 1);
             var states = new BlockingCollection<bool>();
@@ -28,6 +28,20 @@ namespace NORROTIA.T38TagLibrary.Tests
                 Assert.False(tag.OnLineState);
                 peer.Accept();
                 Assert.True(Take(states, "reconnect"));
+                peer.Send(Frame(1, 0x8B, 0x10));
+                Until(() => tag.OnLineState, "the tag online again");
+
+                peer.Next(1, 0x0B);
+                Thread.Sleep(2500);
+                peer.Gateway.DisConnect();
+                Assert.False(Take(states, "DisConnect"));
+                Assert.False(tag.OnLineState);
+                Assert.False(peer.Gateway.IsConnected);
+                peer.Gateway.Connect();
+                peer.Accept();
+                Assert.True(Take(states, "Connect after DisConnect"));
+                peer.Next(1, 0x0B);
+                Assert.False(peer.Frames.TryTake(out _, 4000), "the scan loop of the earlier connection still polls");
 
                 peer.Gateway.DisConnect();
                 Assert.True(peer.Closed.Wait(Peer.Timeout));
@@ -70,7 +84,7 @@ namespace NORROTIA.T38TagLibrary.Tests
                 Assert.Equal(Frame(2, 0x0B, 0x50), peer.Next(2, 0x0B));
                 Assert.Equal(0x0B, Take(sent, "OnSendEventHandler")[5]);
 
-                var reply = Frame(1, 0x8B, 0x10, 0, 0, 0, 0x31);
+                var reply = Frame(1, 0x8B, 0x10, 0, 0, 0, 0x31, 0, 0x55);
                 peer.Send(Frame(2, 0x8B, 0x10, 0, 0, 0, 0x31));
                 peer.Send(new byte[] { 0x00, 0x01 }.Concat(reply.Take(5)).ToArray());
                 Thread.Sleep(100);
@@ -78,6 +92,8 @@ namespace NORROTIA.T38TagLibrary.Tests
                 Until(() => d0.CurrentLedColor == T38TgBtLedColor.绿色 && d0.CurrentLedState == T38TgBtLedState.常亮, "the reply parsed");
                 Assert.False(d5.OnLineState);
                 Until(() => received.Any(frame => frame.SequenceEqual(reply)), "OnReceiveEventHandler");
+                Thread.Sleep(200);
+                Assert.Single(received.Where(frame => frame.SequenceEqual(reply)));
             }
         }
 

@@ -22,7 +22,7 @@ namespace NORROTIA.T38TagLibrary.Tests
             Assert.True(ConfigManager.UpdateSetting(key, "2"));
             Assert.Equal("2", ConfigManager.GetSetting(key));
             Assert.True(ConfigManager.DeleteSeeting(key));
-            Assert.Throws<NullReferenceException>(() => ConfigManager.GetSetting(key));
+            Assert.Null(ConfigManager.GetSetting(key));
             Assert.Equal("0", ConfigManager.GetSetting(key + "Beside"));
             ConfigManager.DeleteSeeting(key + "Beside");
         }
@@ -98,6 +98,7 @@ namespace NORROTIA.T38TagLibrary.Tests
             Assert.Equal("文本", DataConvert.BytesToStringConverted(Encoding.UTF8.GetBytes("文本")));
             Assert.Equal(new byte[] { 97, 98, 99 }, DataConvert.StringToByteConverted("abc"));
             Assert.Equal("a%20b/c_1.txt", DataConvert.Escape("a b/c_1.txt"));
+            Assert.Equal("a%EF%BC%8Cb", DataConvert.Escape("a，b"));
         }
 
         [Fact]

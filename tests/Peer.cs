@@ -41,6 +41,7 @@ namespace NORROTIA.T38TagLibrary.Tests
             Assert.True(accept.Wait(Timeout), "the library did not connect");
             Client = accept.Result;
             Closed.Reset();
+            while (Frames.TryTake(out _)) { }
             var stream = Client.GetStream();
             new Thread(() =>
             {

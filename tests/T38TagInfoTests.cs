@@ -36,6 +36,12 @@ namespace NORROTIA.T38TagLibrary.Tests
                 Assert.Equal(Frame(1, 0x0D, 0x10, 0, 0, 0, 0xA3), peer.Next(1, 0x0D));
                 d3.SetDeviceDisplay(T38TgBtLedColor.绿色, T38TgBtLedState.常亮, "345");
                 Assert.True(peer.Quiet(0x0D));
+
+                peer.Send(Frame(1, 0x8F, 0x10, 0, 1, 2, 0x31, 4, 5));
+                peer.Send(Frame(2, 0x8F, 0x40, 0, 1, 2, 0x31, 4, 5));
+                Until(() => d0.CurrentVersion == "0102310405" && d3.CurrentVersion == "0102310405", "the versions");
+                Assert.Equal(T38TgBtLedState.熄灭, d0.CurrentLedState);
+                Assert.Equal("345", d3.CurrentDisplayText);
             }
         }
 
@@ -63,6 +69,8 @@ namespace NORROTIA.T38TagLibrary.Tests
             var d5 = new T38TagInfo(DeviceType.LEAN_T38_D5, 3);
             var clicks = new BlockingCollection<string>();
             var sensors = new BlockingCollection<string>();
+            var secondClicks = new BlockingCollection<TagBtType>();
+            d0.OnBtClick += (t, button) => secondClicks.Add(button);
             foreach (var tag in new[] { d0, d3, d5 })
             {
                 tag.OnBtClick += (t, button) => clicks.Add(t.Address + " " + button);
@@ -75,6 +83,7 @@ namespace NORROTIA.T38TagLibrary.Tests
 
                 peer.Send(Frame(1, 0x8E, 0x10));
                 Assert.Equal("1 OK", Take(clicks, "the D0 press"));
+                Assert.Equal(TagBtType.OK, Take(secondClicks, "the D0 press for the second handler"));
                 peer.Send(Frame(2, 0x8E, 0x40, 0, 0, 0, 0, 0, 1));
                 Assert.Equal("2 OK", Take(clicks, "the D3 press"));
                 peer.Send(Frame(3, 0x8C, 0x50, 0, 0, 0, 0, 0, 1));

@@ -27,7 +27,8 @@ namespace HPSocket
     public enum SocketOperation
     {
         Connect,
-        Receive
+        Receive,
+        Close
     }
 }
 
@@ -35,11 +36,12 @@ namespace HPSocket.Tcp
 {
     /// <summary>
     /// A TCP client whose connection runs on a background thread. The same object can connect
-    /// again after a close.
+    /// again after a close, but not after Dispose.
     /// </summary>
     public class TcpClient : IClient, IDisposable
     {
         private Socket _Socket;
+        private bool _Disposed;
 
         public event Func<IClient, HandleResult> OnConnect;
         public event Func<IClient, SocketOperation, int, HandleResult> OnClose;
@@ -54,6 +56,7 @@ namespace HPSocket.Tcp
         /// </summary>
         public void Connect(string ip, ushort port)
         {
+            if (_Disposed) throw new ObjectDisposedException(nameof(TcpClient));
             var socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
             _Socket = socket;
             new Thread(() => Run(socket, ip, port)) { IsBackground = true }.Start();
@@ -124,6 +127,7 @@ namespace HPSocket.Tcp
         public void Dispose()
         {
             Stop();
+            _Disposed = true;
         }
     }
 }
