@@ -32,6 +32,7 @@ namespace NORROTIA.T38TagLibrary.Tests
         {
             Gateway.Connect();
             Accept();
+            Until(() => Gateway.IsConnected, "the library's side of the connection");
             return this;
         }
 
