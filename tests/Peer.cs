@@ -6,6 +6,10 @@ using System.Net.Sockets;
 using System.Threading;
 using Xunit;
 
+// Tests run one at a time: under Mono here, a run whose classes started together once failed
+// every test with "Method has zero rva".
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace NORROTIA.T38TagLibrary.Tests
 {
     /// <summary>
