@@ -37,8 +37,7 @@ namespace NORROTIA.T38TagLibrary.Tests
                 Assert.False(Take(states, "DisConnect"));
                 Assert.False(tag.OnLineState);
                 Assert.False(peer.Gateway.IsConnected);
-                peer.Gateway.Connect();
-                peer.Accept();
+                peer.Connect();
                 Assert.True(Take(states, "Connect after DisConnect"));
                 peer.Next(1, 0x0B);
                 Assert.False(peer.Frames.TryTake(out _, 4000), "the scan loop of the earlier connection still polls");
